@@ -70,22 +70,15 @@ namespace AliV2CR.Stubs
                 {
                     body = sr.ReadToEnd();
                 }
-                JObject answer;
-                lock (_trades)
-                {
-                    answer = Answer(ctx.Request.Url.AbsolutePath, JObject.Parse(body));
-                }
+                JObject answer = Answer(ctx.Request.Url.AbsolutePath, JObject.Parse(body));
                 string text = answer == null ? "" : answer.ToString(Formatting.None);
                 Console.WriteLine(ctx.Request.Url.AbsolutePath + " " + body + " -> " + text);
                 if (answer == null)
                 {
                     ctx.Response.StatusCode = 404;
-                    ctx.Response.Close();
-                    continue;
                 }
-                byte[] data = Encoding.UTF8.GetBytes(text);
                 ctx.Response.ContentType = "application/json; charset=utf-8";
-                ctx.Response.Close(data, false);
+                ctx.Response.Close(Encoding.UTF8.GetBytes(text), false);
             }
         }
 
@@ -94,11 +87,8 @@ namespace AliV2CR.Stubs
             string no = (string)req["out_trade_no"];
             Trade t;
             _trades.TryGetValue(no ?? "", out t);
-            decimal amt;
-            if (!decimal.TryParse((string)req["total_amount"], NumberStyles.Number, CultureInfo.InvariantCulture, out amt))
-            {
-                amt = 0;
-            }
+            decimal amt; //无效金额为0
+            decimal.TryParse((string)req["total_amount"], NumberStyles.Number, CultureInfo.InvariantCulture, out amt);
             switch (path)
             {
                 case "/PayServer/AlipayV2pay":
