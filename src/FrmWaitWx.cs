@@ -199,23 +199,23 @@ namespace AliV2CR
 
             string strParam = Newtonsoft.Json.JsonConvert.SerializeObject(this._copypay, pSetting);
             string server_ip = FrmMain.payinfo.server_ip;
-            QueryRst = string.Empty;
+            string queryRst = string.Empty;
 
             //2017-05-16 14:24:55 查询交易开始
             GLog.WLog("查询交易开始");
             DateTime t1 = DateTime.Now;
             string qpayserver = "http://" + server_ip + ":" + GParam.serverPort + "/PayServer/AlipayV2query";
-            QueryRst = MU.HttpReq(qpayserver, strParam);
+            queryRst = MU.HttpReq(qpayserver, strParam);
             DateTime t2 = DateTime.Now;
             double dcost = (t2 - t1).TotalSeconds;
             string sCost = " 耗时：" + dcost.ToString("N2") + "秒";
             //2017-05-16 14:24:56 查询交易结束：耗时：0.99秒。
-            GLog.WLog("查询交易结束：" + sCost + " 。" + QueryRst);
+            GLog.WLog("查询交易结束：" + sCost + " 。" + queryRst);
             if (dcost >= 6)
             {
                 GLog.WLog("通讯耗时超过6秒" + sCost);
             }
-            AlipayV2QueryResult retinfo = Newtonsoft.Json.JsonConvert.DeserializeObject<AlipayV2QueryResult>(this.QueryRst);
+            AlipayV2QueryResult retinfo = Newtonsoft.Json.JsonConvert.DeserializeObject<AlipayV2QueryResult>(queryRst);
             return retinfo;
         } 
         #endregion
@@ -467,7 +467,7 @@ namespace AliV2CR
             }
 
             AlipayV2QueryResult retinfo = _queryretinfo;
-            if (QueryRstPorc(retinfo))
+            if (e.Error == null && QueryRstPorc(retinfo))
             {
                 return; //跳出去了.
             }
