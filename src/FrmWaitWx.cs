@@ -31,7 +31,6 @@ namespace AliV2CR
         public MyTradeType _TradeType;
         private string strRst;
         private int queryCount;
-        private string QueryRst = string.Empty;
         private AlipayV2QueryResult _queryretinfo;
         private bool _exit = false;
         private int _btnClick = 0;
