@@ -174,7 +174,7 @@ namespace AliV2CR
             this.Text = "支付宝";
             this.TopMost = true;
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FrmWaitWx_FormClosing);
-            this.Load += new System.EventHandler(this.FrmInitData_Load);
+            this.Load += new System.EventHandler(this.FrmWaitWx_Load);
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.FrmWait_KeyDown);
             this.pnlMain.ResumeLayout(false);
             this.pnlMain.PerformLayout();

@@ -56,9 +56,9 @@ namespace AliV2CR
             _queryingDetMsg = "顾客正在支付中，可能在进行如下操作，请耐心等待！\r\n1、输入密码\r\n2、绑定新银行卡\r\n3、选择开通蚂蚁花呗\r\n4、...\r\n请与顾客确认支付结果！";
         }
 
-        #region FrmInitData load CloseData
+        #region FrmWaitWx load
 
-        private void FrmInitData_Load(object sender, EventArgs e)
+        private void FrmWaitWx_Load(object sender, EventArgs e)
         {
             if (!string.IsNullOrEmpty(GParam.WindowMax)&&GParam.WindowMax=="1")
             {
