@@ -466,7 +466,7 @@ namespace AliV2CR
             }
 
             AlipayV2QueryResult retinfo = _queryretinfo;
-            if (e.Error == null && QueryRstPorc(retinfo))
+            if (e.Error == null && QueryRstProc(retinfo))
             {
                 return; //跳出去了.
             }
@@ -741,7 +741,7 @@ namespace AliV2CR
                 {
                     GLog.WLog("btnOK_Click:" + MU.GED(ex));
                 }
-                if (QueryRstPorc(retinfo))
+                if (QueryRstProc(retinfo))
                 {
                     return; //跳出去了.
                 }
@@ -772,7 +772,7 @@ namespace AliV2CR
         } 
         #endregion
 
-        private bool QueryRstPorc(AlipayV2QueryResult retinfo)
+        private bool QueryRstProc(AlipayV2QueryResult retinfo)
         {
             string state = "WAIT_BUYER_PAY"; //不正常的状态当交易下单
 
