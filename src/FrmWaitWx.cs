@@ -66,8 +66,8 @@ namespace AliV2CR
 
                 int left, top;
 
-                left = (int.Parse((((decimal)(this.Width - pnlMain.Width)) / (decimal)2).ToString("F0")));
-                top = (int.Parse((((decimal)(this.Height - pnlMain.Height)) / (decimal)2).ToString("F0")));
+                left = int.Parse(((decimal)(this.Width - pnlMain.Width) / 2).ToString("F0"));
+                top = int.Parse(((decimal)(this.Height - pnlMain.Height) / 2).ToString("F0"));
 
                 //以客户端大小为比较，拿到客户端中间位置
                 pnlMain.Location = new Point(left, top);
@@ -318,10 +318,8 @@ namespace AliV2CR
                         FrmMain._out_trade_no = pr.out_trade_no;
                     }
 
-                    decimal amt = pr.receipt_amount;
-                    FrmMain._receipt_amount = amt.ToString();
-                    decimal amt2 =  pr.buyer_pay_amount;
-                    FrmMain._buyer_pay_amount =amt2.ToString();
+                    FrmMain._receipt_amount = pr.receipt_amount.ToString();
+                    FrmMain._buyer_pay_amount = pr.buyer_pay_amount.ToString();
                     FrmMain._total_amount = pr.total_amount.ToString();
                     if (!string.IsNullOrEmpty(pr.gmt_payment))
                     {
@@ -825,10 +823,8 @@ namespace AliV2CR
                             FrmMain._send_pay_date = pr.send_pay_date;
                         }
 
-                        decimal amt = pr.receipt_amount;
-                        FrmMain._receipt_amount = amt.ToString();
-                        decimal amt2 = pr.buyer_pay_amount;
-                        FrmMain._buyer_pay_amount = amt2.ToString();
+                        FrmMain._receipt_amount = pr.receipt_amount.ToString();
+                        FrmMain._buyer_pay_amount = pr.buyer_pay_amount.ToString();
                         FrmMain._total_amount = pr.total_amount.ToString();
                         this.LabelReturnMsg = "支付成功！";
                         this.Close();
