@@ -198,13 +198,12 @@ namespace AliV2CR
 
             string strParam = Newtonsoft.Json.JsonConvert.SerializeObject(this._copypay, pSetting);
             string server_ip = FrmMain.payinfo.server_ip;
-            string queryRst = string.Empty;
 
             //2017-05-16 14:24:55 查询交易开始
             GLog.WLog("查询交易开始");
             DateTime t1 = DateTime.Now;
             string qpayserver = "http://" + server_ip + ":" + GParam.serverPort + "/PayServer/AlipayV2query";
-            queryRst = MU.HttpReq(qpayserver, strParam);
+            string queryRst = MU.HttpReq(qpayserver, strParam);
             DateTime t2 = DateTime.Now;
             double dcost = (t2 - t1).TotalSeconds;
             string sCost = " 耗时：" + dcost.ToString("N2") + "秒";
@@ -446,7 +445,6 @@ namespace AliV2CR
             {
                 System.Threading.Thread.Sleep(5000);
             }
-            _queryretinfo = null;
             _queryretinfo = QueryCore();
         }
 
